@@ -1,0 +1,7 @@
+namespace Intel.GALDETRO.Actions.Scan
+{
+    internal interface IBoardDetection
+    {
+        string DetectBoard(params object[] args);
+    }
+}
