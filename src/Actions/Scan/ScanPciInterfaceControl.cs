@@ -19,7 +19,7 @@ namespace Intel.GALDETRO.Actions.Scan
 
         public static IScanPci GetScanPciInterface(string pathToSystemIni, string pathToMdbXml, IHostInterface hif, stlibs.stlibs m, bool hexPrefix)
         {
-            if (hif.GetInterfaceType() == HostInterfaceType.hitLocalPci)
+            if (hif.GetInterfaceType() == HostInterfaceType.HOST_IF_DIRECT)
             {
                 return GetScanPciHost(pathToSystemIni, pathToMdbXml, hif, m, hexPrefix);
             }

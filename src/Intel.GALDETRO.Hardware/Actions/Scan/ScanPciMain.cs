@@ -9,7 +9,6 @@ using Intel.GALDETRO.Formats.Ini;
 using Intel.GALDETRO.Hardware.Fru;
 using Intel.GALDETRO.Services.Smbus;
 using Intel.GALDETRO.DataBase.Mdb;
-using Intel.GALDETRO.Common.Paths;
 
 using Intel.GALDETRO.Services.HostInterface;
 

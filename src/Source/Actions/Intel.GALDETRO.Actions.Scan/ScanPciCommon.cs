@@ -951,7 +951,7 @@ namespace Intel.GALDETRO.Actions.Scan
 					if (result.Remove0x() == this.allSubCards[i].spare5.Remove0x())
 					{
 						numOfScannedDevices++;
-						
+						BarRegister = "0";
 						if (!string.IsNullOrEmpty(this.allSubCards[i].sub_access_device_id) &&
 						    !string.IsNullOrEmpty(this.allSubCards[i].sub_access_vendor_id) &&
 						    !string.IsNullOrEmpty(this.allSubCards[i].sub_bar) &&

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using System.Linq;
 
 using Intel.GALDETRO.DataBase.Mdb; //for reading Data from mdb files
-using Intel.GALDETRO.Common.Paths; //for getting the default paths and names
 using Intel.GALDETRO.Services.HostInterface;
 using Intel.GALDETRO.Formats.Ini;
 using Intel.GALDETRO.Formats.Fru;
@@ -85,7 +84,7 @@ namespace Intel.GALDETRO.Actions.Scan
             allSubCards = new List<Template1>();
             tempSubCards = new List<Template1>();
 
-            pathToIni = Paths.SystemINI;
+            pathToIni = PathNames.SystemINI;
             addHexaDecimalPrefix = false;
             hexaDecimalPrefix = string.Empty;
             AllowScanTargetDevices = true;

@@ -4,7 +4,6 @@ using System .Collections ;
 using System .Collections .Generic ;
 using stlibs;
 using tutilities;
-using Intel.GALDETRO.Common.Paths;
 using Intel.GALDETRO.Services.Smbus;
 using Intel.GALDETRO.Services.HostInterface;
 using Intel.GALDETRO.Hardware.EEproms;
@@ -139,7 +138,7 @@ namespace Intel.GALDETRO.Actions.Scan
                 return string .Empty;
             }
 
-            hashKey = (tmpl.access_type.ToLower().Trim() + tutilities.Converter.Remove0x(tmpl.spare1.Trim()).ToLower()) ;
+            hashKey = (tmpl.access_type.ToLower().Trim() + (tutilities.Converter.Remove0x(tmpl.spare1.Trim()).ToLower() + tutilities.Converter.Remove0x(tmpl.function.Trim()).ToLower()));
             if (readBordIdHash.ContainsKey(hashKey))
             {
                 return readBordIdHash[hashKey];
@@ -304,7 +303,7 @@ namespace Intel.GALDETRO.Actions.Scan
                                         if (tmpl_l1[0].devid.Length > 4)
                                         {
                                             List<Template1> lst = new List<Template1>();
-                                            sc = ScanPciInterfaceControl.GetScanPciInterface(Paths.SystemINI, Paths.ModulesDB, hif, m, false);
+                                            sc = ScanPciInterfaceControl.GetScanPciInterface(PathNames.SystemINI, PathNames.ModulsDB, hif, m, false);
                                             lst = ModulesDBMaster.GetTemplates1(tmpl_l1[0].devid, "subcard", "ModulsDB.xml");
                                             for (int a = 0; a<lst.Count ;a++)
                                             {
