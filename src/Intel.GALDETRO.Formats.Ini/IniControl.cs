@@ -55,19 +55,18 @@ namespace Intel.GALDETRO.Formats.Ini
             List<string> lines = new List<string>(File.Exists(path) ? File.ReadAllLines(path) : new string[0]);
             int sectionEnd;
             int index = FindKey(lines, section, key, out sectionEnd);
-            string line = key + "=" + value;
             if (index >= 0)
             {
-                lines[index] = line;
+                lines[index] = lines[index].Substring(0, lines[index].IndexOf('=') + 1) + value;
             }
             else if (sectionEnd >= 0)
             {
-                lines.Insert(sectionEnd, line);
+                lines.Insert(sectionEnd, key + "=" + value);
             }
             else
             {
                 lines.Add("[" + section + "]");
-                lines.Add(line);
+                lines.Add(key + "=" + value);
             }
             File.WriteAllLines(path, lines);
         }
