@@ -47,8 +47,9 @@ namespace Intel.GALDETRO.Wrappers.PLXSdkWrapper
             key.bus = (byte)(function.Key >> 16);
             key.slot = (byte)(function.Key >> 8);
             key.function = (byte)function.Key;
-            key.VendorId = (ushort)(host.ReadPciDword(key.bus, key.slot, key.function, 0) & 0xFFFF);
-            key.DeviceId = (ushort)(host.ReadPciDword(key.bus, key.slot, key.function, 0) >> 16);
+            uint ids = host.ReadPciDword(key.bus, key.slot, key.function, 0);
+            key.VendorId = (ushort)(ids & 0xFFFF);
+            key.DeviceId = (ushort)(ids >> 16);
             return true;
         }
     }
