@@ -38,6 +38,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
 
             Assert.Equal(string.Empty, new SvCrbDetection(Target(), m).DetectBoard(new string[] { "C0B002" }));
             Assert.Equal("C0B001", new SvCrbDetection(Target(), m).DetectBoard(new string[] { "C0B002", "C0B001" }));
+            Assert.Equal("C0B001", new SvCrbDetection(Target(), m).DetectBoard("C0B002", "C0B001"));
         }
     }
 }

@@ -45,6 +45,10 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
             Assert.Equal("00000000fc000004", devices[2]["BaseAddress0"]);
             Assert.Equal(new[] { "0", "1" }, devices.Skip(3).Take(2).Select(d => d["Function"]));
             Assert.Contains("Date=", File.ReadAllText("system.ini"));
+
+            new ScanPci(Target()).ScanTargetDevicesIO(0, 0);
+            new ScanPci().ScanTargetDevicesIO(1, 1);
+            Assert.Equal(TargetIds.Concat(new[] { "0A5001" }).Concat(TargetIds), Column("DeviceID"));
         }
 
         [Fact]
@@ -57,6 +61,12 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
 
             Assert.Equal(io, Column("Bus").Zip(Column("Device"), (b, d) => b + ":" + d).Zip(Column("Function"), (bd, f) => bd + "." + f));
             Assert.Equal(TargetIds.Concat(new[] { "0A5001" }), Column("DeviceID"));
+
+            Directory.CreateDirectory("db");
+            File.Move(PathNames.ModulsDB, Path.Combine("db", PathNames.ModulsDB));
+            ScanPciInterfaceControl.FlushSystemIniFile(PathNames.SystemINI);
+            ScanPciInterfaceControl.GetScanPciTarget(PathNames.SystemINI, Path.Combine("db", PathNames.ModulsDB), Target(), m, false).ScanPciMemory(0, 0);
+            Assert.Equal(new[] { "Sample host bridge", "Sample PCI Express root port", "Storage:IDE,etc" }, Column("Name"));
         }
 
         [Fact]
@@ -71,6 +81,10 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
             Assert.Equal(9, devices.Count);
             Assert.Equal("Sample local host bridge,0,0,0,3E30,host", string.Join(",", devices[6]["Name"], devices[6]["Bus"], devices[6]["Device"], devices[6]["Function"], devices[6]["DeviceID"], devices[6]["MemSpace"]));
             Assert.Equal("Unknown,0,1F,4,A323,host", string.Join(",", devices[8]["Name"], devices[8]["Bus"], devices[8]["Device"], devices[8]["Function"], devices[8]["DeviceID"], devices[8]["MemSpace"]));
+
+            WritePlatform(string.Empty, string.Concat(Enumerable.Range(0, 257).Select(i => Pci(i >> 8, (i >> 3) & 0x1F, i & 7, 0x12348086))));
+            Assert.True(System.Threading.Tasks.Task.Run(() => ScanPciMain.ScanHostDevices(m, true)).Wait(TimeSpan.FromMinutes(2)));
+            Assert.Equal("257,1,0,0", string.Join(",", Devices().Count, Devices()[256]["Bus"], Devices()[256]["Device"], Devices()[256]["Function"]));
         }
 
         [Fact]
@@ -95,15 +109,17 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
             config.LoadXml("<config><pci-devices><Bus ID='0x0'><Device ID='0x1'><Bridge-Function ID='0x0'><name>Root port</name><deviceID>0x2F02</deviceID><vendorID>0x8086</vendorID>" +
                            "<SecondaryBusNumber>0x01</SecondaryBusNumber><SubordinateBusNumber>0x02</SubordinateBusNumber></Bridge-Function></Device></Bus>" +
                            "<Bus ID='0x1'><Device ID='0x0'><Function ID='0x1'><name>Eth</name><deviceID>0x1521</deviceID><vendorID>0x8086</vendorID>" +
-                           "<BaseAddress0>0xFB000000</BaseAddress0><BaseAddress2>0x0</BaseAddress2></Function></Device></Bus></pci-devices></config>");
+                           "<BaseAddress0>0xFB000000</BaseAddress0><BaseAddress1>0x1</BaseAddress1><BaseAddress2>0x0</BaseAddress2></Function>" +
+                           "<Bridge-Function ID='0x2'><SecondaryBusNumber>0x02</SecondaryBusNumber><SubordinateBusNumber>0x02</SubordinateBusNumber></Bridge-Function></Device></Bus></pci-devices></config>");
 
             new ScanPci(m).ConvertPlatformConfigXmlToSystemIni(config);
             ScanPciInterfaceControl.GetScanPciTarget(PathNames.SystemINI, PathNames.ModulsDB, Target(), m, false).ConvertPlatformConfigXmlToSystemIni(config);
 
             List<Dictionary<string, string>> devices = Devices();
-            Assert.Equal(new[] { "Root port", "Eth", "Root port", "Eth" }, devices.Select(d => d["Name"]));
-            Assert.Equal(new[] { "0201", "0000", "0201", "0000" }, devices.Select(d => d["SubbusRange"]));
-            Assert.Equal(new[] { "1", "0", "1", "0" }, devices.Select(d => d["HeaderType"]));
+            Assert.Equal(new[] { "Root port", "Eth", "", "Root port", "Eth", "" }, devices.Select(d => d["Name"]));
+            Assert.Equal(new[] { "0201", "0000", "0202", "0201", "0000", "0202" }, devices.Select(d => d["SubbusRange"]));
+            Assert.Equal(new[] { "1", "0", "1", "1", "0", "1" }, devices.Select(d => d["HeaderType"]));
+            Assert.Equal(new[] { ",00000000,00000000", ",00000000,00000000" }, devices.Where((d, i) => i % 3 == 2).Select(d => d["DeviceID"] + "," + d["BaseAddress0"] + "," + d["BaseAddress1"]));
             Assert.Equal("1,0,1,fb000000", string.Join(",", devices[1]["Bus"], devices[1]["Device"], devices[1]["Function"], devices[1]["BaseAddress0"]));
             XmlDocument none = new XmlDocument();
             none.LoadXml("<config><cpu /></config>");
@@ -117,10 +133,16 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
             ScanPciMain.ScanTargetDevicesIO(m, Target(), true);
             Assert.Equal(6, ScanPciMain.GetNumberScannedDevices(m));
 
+            Assert.True(Intel.GALDETRO.DataBase.Mdb.SytemINIoperations.IsDeviceExist("2F02"));
             ScanPciMain.FlushSystemINIFile(m);
+            Assert.False(Intel.GALDETRO.DataBase.Mdb.SytemINIoperations.IsDeviceExist("2F02"));
             Assert.Equal(string.Empty, File.ReadAllText("system.ini"));
             Assert.Equal(0, ScanPciMain.GetNumberScannedDevices(m));
 
+            ScanPciMain.ScanTargetDevicesIO(m, Target(), false);
+            Assert.True(Intel.GALDETRO.DataBase.Mdb.SytemINIoperations.IsDeviceExist("2F02"));
+            ScanPciInterfaceControl.FlushSystemIniFile(PathNames.SystemINI);
+            Assert.False(Intel.GALDETRO.DataBase.Mdb.SytemINIoperations.IsDeviceExist("2F02"));
             File.WriteAllText("other.ini", "[General]\nDevices=3\n");
             ScanPciInterfaceControl.FlushSystemIniFile("other.ini");
             Assert.Equal(string.Empty, File.ReadAllText("other.ini"));
@@ -138,6 +160,11 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
 
             Assert.Equal(new[] { "1:0.0", "1:0.1" }, ethernet.Select(d => d.Bus + ":" + d.Device + "." + d.Function));
             Assert.Equal("A323", Assert.Single(smbus).DeviceID);
+
+            ScanPci bus0 = new ScanPci(target, m) { PathToIni = "bus0.ini", AddHexaDecimalPrefix = true };
+            bus0.ScanTargetDevicesIO(0, 0);
+            Assert.Empty(bus0.GetDeviceListByClassID(0x02, 24, 0xFF));
+            Assert.Equal(new[] { "2F00", "2F02" }, bus0.GetDeviceListByClassID(0x06, 24, 0xFF).Select(d => d.DeviceID));
         }
 
         [Fact]

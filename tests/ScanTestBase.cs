@@ -27,7 +27,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
             Environment.CurrentDirectory = directory;
             File.Copy(Path.Combine(Bin, "ModulsDB.xml"), "ModulsDB.xml");
             Environment.SetEnvironmentVariable("GALDETRO_PLATFORM", Path.Combine(Bin, "sample", "platform.xml"));
-            SytemINIoperations.DevicesList = null;
+            SytemINIoperations.PathToIni = PathNames.SystemINI;
         }
 
         public void Dispose()

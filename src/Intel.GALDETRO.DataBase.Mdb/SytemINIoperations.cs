@@ -35,7 +35,7 @@ namespace Intel.GALDETRO.DataBase.Mdb
         public static List<DeviceSectionTemplate> DevicesList { get; set; }
 
         /// <summary>
-        /// Returns the devices of system.ini: sections Device1..DeviceN, N from [General] Devices
+        /// Returns the devices of system.ini: sections Device1..DeviceN, N from [General] Devices, values without 0x
         /// </summary>
         public static List<DeviceSectionTemplate> GetDevices()
         {
@@ -47,6 +47,7 @@ namespace Intel.GALDETRO.DataBase.Mdb
                 {
                     string[] values = IniControl.IniReadValues(PathToIni, "Device" + i, "MemSpace", "DeviceID", "Bus", "Device", "Function",
                         "BaseAddress0", "BaseAddress1", "BaseAddress2", "BaseAddress3", "BaseAddress4", "BaseAddress5");
+                    values = Array.ConvertAll(values, Converter.Remove0x);
                     DeviceSectionTemplate device = new DeviceSectionTemplate();
                     device.MemSpace = values[0];
                     device.DeviceID = values[1];

@@ -104,7 +104,7 @@ namespace Intel.GALDETRO.Actions.Scan
 				}
 				
 				decstringXml = new XmlDocument();
-				decstringXml.Load(PathNames.ModulsDB);
+				decstringXml.Load(this.pathToMdbXml);
 
 				m.pbupdate(0);
 				m.pbenable(nodeDevicesCount.ChildNodes.Count);
@@ -131,6 +131,8 @@ namespace Intel.GALDETRO.Actions.Scan
 								{
 									//adding the element to the system ini file
 									numberOfDevicesCounter++;
+									name = deviceID = vendorID = string.Empty;
+									baseAddresses = new UInt32[6];
 
 									UInt32 functionIndentifier = UInt32.Parse(listOfFunctions[functionCounter].Attributes["ID"].Value.Remove0x(), NumberStyles.HexNumber);
 									functionNumber = functionIndentifier.ToString("X");
@@ -515,7 +517,7 @@ namespace Intel.GALDETRO.Actions.Scan
 			m.wtinfo("Scanning {0} devices: [Low bus:0x{1:x2} , High bus:0x{2:x2}]", memSpace, lowBus, highBus);
 
 			decstringXml = new XmlDocument();
-			decstringXml.Load(PathNames.ModulsDB);
+			decstringXml.Load(this.pathToMdbXml);
 
 			m.pbenable(highBus - lowBus + 1);
 			m.pbupdate(0);
@@ -896,6 +898,7 @@ namespace Intel.GALDETRO.Actions.Scan
 			StreamWriter myWriter = null;
 			try
 			{
+				SytemINIoperations.DevicesList = null;
 				if (File.Exists(pathToSystemIni))
 				{
 					File.Delete(pathToSystemIni);

@@ -72,7 +72,7 @@ namespace Intel.GALDETRO.Actions.Scan
         /// <summary>
         /// Defualt Cosntructor
         /// </summary>
-        public ScanPci() { }
+        public ScanPci() : this(new stlibs.stlibs()) { }
 
         /// <summary>
         /// Constructor with STlibs
@@ -111,6 +111,8 @@ namespace Intel.GALDETRO.Actions.Scan
         /// </summary>
         /// <param name="hif"></param>
         public ScanPci(IHostInterface hif)
+            :
+            this(new stlibs.stlibs())
         {
             this.hif = hif;
         }
@@ -296,6 +298,8 @@ namespace Intel.GALDETRO.Actions.Scan
             List<DeviceSectionTemplate> resultSensorList = new List<DeviceSectionTemplate>();
             byte[] bdfBuffer = { 0x00, 0x00, 0x00 };
             uint tempClassId;
+
+            SytemINIoperations.PathToIni = pathToIni;
 
             List<DeviceSectionTemplate> systemIniDevicesList = SytemINIoperations.GetDevices();
           
@@ -680,8 +684,8 @@ namespace Intel.GALDETRO.Actions.Scan
                 PLXWrapper plx = new PLXWrapper(m);
                 PLXWrapper.PLX_DEVICE_KEY paramK = new PLXWrapper.PLX_DEVICE_KEY();
                 bool status = true;
-                byte slotiD = 0x0;
-                byte tempcounter = 0;
+                ushort slotiD = 0x0;
+                int tempcounter = 0;
                 while (status)
                 {
                     status = plx.PlxPciDeviceFind(ref paramK, slotiD++);
@@ -874,6 +878,8 @@ namespace Intel.GALDETRO.Actions.Scan
                                 for (int k = 0; k < funcList.Count; k++)
                                 {
                                     ++numOfDevices;
+                                    devName = devDid = devVid = string.Empty;
+                                    devBase = new uint[6];
 
                                     funcNum = uint.Parse(Converter.Remove0x(funcList[k].Attributes["ID"].Value), System.Globalization.NumberStyles.HexNumber);
 
@@ -1145,6 +1151,7 @@ namespace Intel.GALDETRO.Actions.Scan
             StreamWriter sw = null;
             try
             {
+                SytemINIoperations.DevicesList = null;
                 if (File.Exists(pathToIni))
                 {
                     File.Delete(pathToIni);

@@ -205,7 +205,7 @@ namespace Intel.GALDETRO.Actions.Scan
                 if (args != null && args.Length > 0)
                 {
                         lisOfBoard = new List<object>();
-                        string[] platform = args as string [];
+                        string[] platform = Array.ConvertAll(args, Convert.ToString);
                         for (index = 0; index < platform.Length; index++)
                         {
                             tmpl_l1 = ModulesDBMaster.GetTemplates1(platform[index], "boardid", "ModulsDB.xml");
