@@ -6,7 +6,7 @@ namespace Intel.GALDETRO.Actions.Scan
 	using System.IO;
 	using System.Xml;
 
-	using global::tutilities;
+	using tutilities;
 	using Intel.GALDETRO.Common.Templates;
 	using Intel.GALDETRO.DataBase.Mdb;
 	using Intel.GALDETRO.Formats.Ini;
@@ -87,43 +87,43 @@ namespace Intel.GALDETRO.Actions.Scan
 			string deviceNumber;
 			string functionNumber;
 			string memorySpace = "target";
-			XmlNode nodeDevicesCount, nodeDeviceCount;
+			XmlNode pciNode, node;
 			XmlNodeList listOfBuses, listOfDevice, listOfFunctions;
 			UInt32[] baseAddresses = new UInt32[6];
-			XmlDocument decstringXml = null;
+			XmlDocument modulesDB = null;
 
 			try
 			{
 				m.wtinfo("Converting platfrom config xml");
 
 				//devices counter
-				nodeDevicesCount = pltConfigDocument.SelectSingleNode("//pci-devices");
-				if (nodeDevicesCount == null || nodeDevicesCount.ChildNodes.Count == 0)
+				pciNode = pltConfigDocument.SelectSingleNode("//pci-devices");
+				if (pciNode == null || pciNode.ChildNodes.Count == 0)
 				{
 					throw new Exception("Cannot find 'pci-devices' node in platfrom config xml");
 				}
 				
-				decstringXml = new XmlDocument();
-				decstringXml.Load(this.pathToMdbXml);
+				modulesDB = new XmlDocument();
+				modulesDB.Load(this.pathToMdbXml);
 
 				m.pbupdate(0);
-				m.pbenable(nodeDevicesCount.ChildNodes.Count);
+				m.pbenable(pciNode.ChildNodes.Count);
 
-				listOfBuses = nodeDevicesCount.SelectNodes("Bus");
+				listOfBuses = pciNode.SelectNodes("Bus");
 				numberOfDevicesCounter = GetNumberOfScannedDevices(this.pathToSystemIni);
 
 				//searching devices
 				for (int busCounter = 0; busCounter < listOfBuses.Count; busCounter++)
 				{
-					UInt32 busIndetifier = UInt32.Parse(listOfBuses[busCounter].Attributes["ID"].Value.Remove0x(), NumberStyles.HexNumber);
-					bus = busIndetifier.ToString("X");
+					UInt32 busIdentifier = UInt32.Parse(listOfBuses[busCounter].Attributes["ID"].Value.Remove0x(), NumberStyles.HexNumber);
+					bus = busIdentifier.ToString("X");
 					listOfDevice = listOfBuses[busCounter].SelectNodes("Device");
 					if (listOfDevice != null)
 					{
 						for (int deviceCounter = 0; deviceCounter < listOfDevice.Count; deviceCounter++)
 						{
-							UInt32 deviceIndetifier = UInt32.Parse(listOfDevice[deviceCounter].Attributes["ID"].Value.Remove0x(), NumberStyles.HexNumber);
-							deviceNumber = deviceIndetifier.ToString("X");
+							UInt32 deviceIdentifier = UInt32.Parse(listOfDevice[deviceCounter].Attributes["ID"].Value.Remove0x(), NumberStyles.HexNumber);
+							deviceNumber = deviceIdentifier.ToString("X");
 							listOfFunctions = listOfDevice[deviceCounter].SelectNodes("Function | Bridge-Function");
 							if (listOfFunctions != null)
 							{
@@ -134,71 +134,67 @@ namespace Intel.GALDETRO.Actions.Scan
 									name = deviceID = vendorID = string.Empty;
 									baseAddresses = new UInt32[6];
 
-									UInt32 functionIndentifier = UInt32.Parse(listOfFunctions[functionCounter].Attributes["ID"].Value.Remove0x(), NumberStyles.HexNumber);
-									functionNumber = functionIndentifier.ToString("X");
+									UInt32 functionIdentifier = UInt32.Parse(listOfFunctions[functionCounter].Attributes["ID"].Value.Remove0x(), NumberStyles.HexNumber);
+									functionNumber = functionIdentifier.ToString("X");
 
-									nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("name");
-									if (nodeDeviceCount != null)
+									node = listOfFunctions[functionCounter].SelectSingleNode("name");
+									if (node != null)
 									{
-										name = nodeDeviceCount.InnerText;
+										name = node.InnerText;
 									}
 
-									nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("deviceID");
-									if (nodeDeviceCount != null)
+									node = listOfFunctions[functionCounter].SelectSingleNode("deviceID");
+									if (node != null)
 									{
-										UInt32 tempUint;
-										tempUint = UInt32.Parse(nodeDeviceCount.InnerText.Remove0x(), NumberStyles.HexNumber);
-										deviceID = tempUint.ToString("X");
+										deviceID = UInt32.Parse(node.InnerText.Remove0x(), NumberStyles.HexNumber).ToString("X");
 									}
 
-									nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("vendorID");
-									if (nodeDeviceCount != null)
+									node = listOfFunctions[functionCounter].SelectSingleNode("vendorID");
+									if (node != null)
 									{
-										UInt32 tempUint;
-										tempUint = UInt32.Parse(nodeDeviceCount.InnerText.Remove0x(), NumberStyles.HexNumber);
-										vendorID = tempUint.ToString("X");
+										vendorID = UInt32.Parse(node.InnerText.Remove0x(), NumberStyles.HexNumber).ToString("X");
 									}
 
-									nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress0");
-									if (nodeDeviceCount != null)
+									node = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress0");
+									if (node != null)
 									{
-										baseAddresses[0] = UInt32.Parse(nodeDeviceCount.InnerText.Remove0x(), NumberStyles.HexNumber);
+										baseAddresses[0] = UInt32.Parse(node.InnerText.Remove0x(), NumberStyles.HexNumber);
 									}
 
-									nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress1");
-									if (nodeDeviceCount != null)
+									node = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress1");
+									if (node != null)
 									{
-										baseAddresses[1] = UInt32.Parse(nodeDeviceCount.InnerText.Remove0x(), NumberStyles.HexNumber);
+										baseAddresses[1] = UInt32.Parse(node.InnerText.Remove0x(), NumberStyles.HexNumber);
 									}
 
-									ModulesDBMaster.GetDeviceHeader(deviceID, decstringXml);
+									ModulesDBMaster.GetDeviceHeader(deviceID, modulesDB);
 
-									this.tempSubCards = ModulesDBMaster.GetTemplates1(deviceID, "subcard", decstringXml);
+									this.tempSubCards = ModulesDBMaster.GetTemplates1(deviceID, "subcard", modulesDB);
 									for (int i = 0; i < this.tempSubCards.Count; i++)
 									{
 										this.allSubCards.Add(this.tempSubCards[i]);
 									}
 
-									nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress2");
-									if (nodeDeviceCount != null)
+									node = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress2");
+									if (node != null)
 									{
-										baseAddresses[2] = UInt32.Parse(nodeDeviceCount.InnerText.Remove0x(), NumberStyles.HexNumber);
-										nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress3");
-										if (nodeDeviceCount != null)
+										baseAddresses[2] = UInt32.Parse(node.InnerText.Remove0x(), NumberStyles.HexNumber);
+										node = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress3");
+										if (node != null)
 										{
-											baseAddresses[3] = UInt32.Parse(nodeDeviceCount.InnerText.Remove0x(), NumberStyles.HexNumber);
+											baseAddresses[3] = UInt32.Parse(node.InnerText.Remove0x(), NumberStyles.HexNumber);
 										}
 
-										nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress4");
-										if (nodeDeviceCount != null)
+										node = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress4");
+										if (node != null)
 										{
-											baseAddresses[4] = UInt32.Parse(nodeDeviceCount.InnerText.Remove0x(), NumberStyles.HexNumber);
+											baseAddresses[4] = UInt32.Parse(node.InnerText.Remove0x(), NumberStyles.HexNumber);
 										}
 
-										nodeDeviceCount = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress5");
-										if (nodeDeviceCount != null)
+										node = listOfFunctions[functionCounter].SelectSingleNode("BaseAddress5");
+										if (node != null)
 										{
-											baseAddresses[5] = UInt32.Parse(nodeDeviceCount.InnerText.Remove0x(), NumberStyles.HexNumber);
+											baseAddresses[5] = UInt32.Parse(node.InnerText.Remove0x(), NumberStyles.HexNumber);
 										}
 
 										this.EditSection(
@@ -221,32 +217,32 @@ namespace Intel.GALDETRO.Actions.Scan
 														 this.hexaDecimalPrefix + "0",
 														 "SubbusRange",
 														 "0000");
-										for (int tempInt = 0; tempInt < baseAddresses.Length; tempInt++)
+										for (int barIndex = 0; barIndex < baseAddresses.Length; barIndex++)
 										{
-											if (((baseAddresses[tempInt] & 0x1) == 0) && ((baseAddresses[tempInt] & 0x00000006) == 0x00000004))
+											if (((baseAddresses[barIndex] & 0x1) == 0) && ((baseAddresses[barIndex] & 0x00000006) == 0x00000004))
 											{
 												//the current bar is 64bit where the lower half of it is saved in the current bar, and the higher half in the next one.
 												this.EditSection(
 																 "Device" + numberOfDevicesCounter,
-																 "BaseAddress" + tempInt,
-																 this.hexaDecimalPrefix + string.Format("{0:x8}{1:x8}", baseAddresses[tempInt + 1], baseAddresses[tempInt] & 0xffffffff));
-												tempInt++;
+																 "BaseAddress" + barIndex,
+																 this.hexaDecimalPrefix + string.Format("{0:x8}{1:x8}", baseAddresses[barIndex + 1], baseAddresses[barIndex]));
+												barIndex++;
 											}
 											else
 											{
 												this.EditSection(
 																 "Device" + numberOfDevicesCounter,
-																 "BaseAddress" + tempInt,
-																 this.hexaDecimalPrefix + string.Format("{0:x8}", baseAddresses[tempInt]));
+																 "BaseAddress" + barIndex,
+																 this.hexaDecimalPrefix + string.Format("{0:x8}", baseAddresses[barIndex]));
 											}
 										}
 									}
 									else
 									{
-										string primaryBus;
+										string subordinateBus;
 										string secondaryBus;
 										secondaryBus = listOfFunctions[functionCounter].SelectSingleNode("SecondaryBusNumber").InnerText.Remove0x();
-										primaryBus = listOfFunctions[functionCounter].SelectSingleNode("SubordinateBusNumber").InnerText.Remove0x();
+										subordinateBus = listOfFunctions[functionCounter].SelectSingleNode("SubordinateBusNumber").InnerText.Remove0x();
 										if ((baseAddresses[0] & 1) == 0 && ((baseAddresses[0] & 0x06) >> 1) == 2)
 										{
 											this.EditSection("Device" + numberOfDevicesCounter,
@@ -269,7 +265,7 @@ namespace Intel.GALDETRO.Actions.Scan
 															 "HeaderType",
 															 this.hexaDecimalPrefix + "1",
 															 "SubbusRange",
-															 string.Format("{0}{1}", primaryBus, secondaryBus));
+															 string.Format("{0}{1}", subordinateBus, secondaryBus));
 										}
 										else
 										{
@@ -295,7 +291,7 @@ namespace Intel.GALDETRO.Actions.Scan
 															 "HeaderType",
 															 this.hexaDecimalPrefix + "1",
 															 "SubbusRange",
-															 string.Format("{0}{1}", primaryBus, secondaryBus));
+															 string.Format("{0}{1}", subordinateBus, secondaryBus));
 										}
 									}
 								}
@@ -498,8 +494,8 @@ namespace Intel.GALDETRO.Actions.Scan
 			UInt32 maxDevice = 31;
 
 			/*counters*/
-			UInt32 functionsLoopCounter = 0;
-			UInt32 secondRead = 0;
+			UInt32 busesScanned = 0;
+			UInt32 idReg = 0;
 			UInt32 baseAddress0 = 0;
 			UInt32 baseAddress1 = 0;
 			UInt32 baseAddress2 = 0;
@@ -508,16 +504,16 @@ namespace Intel.GALDETRO.Actions.Scan
 			UInt32 baseAddress5 = 0;
 			UInt32 classType = 0;
 			UInt32 baseClass = 0;
-			string deviceIDString = string.Empty;
-			XmlDocument decstringXml = null;
+			string deviceName = string.Empty;
+			XmlDocument modulesDB = null;
 			int numOfScannedDevices;
-			UInt64 pcicsrOffsetIommu = 0xf8000000;
+			UInt64 configBase = 0xf8000000;
 			byte headerType;
 
 			m.wtinfo("Scanning {0} devices: [Low bus:0x{1:x2} , High bus:0x{2:x2}]", memSpace, lowBus, highBus);
 
-			decstringXml = new XmlDocument();
-			decstringXml.Load(this.pathToMdbXml);
+			modulesDB = new XmlDocument();
+			modulesDB.Load(this.pathToMdbXml);
 
 			m.pbenable(highBus - lowBus + 1);
 			m.pbupdate(0);
@@ -525,28 +521,28 @@ namespace Intel.GALDETRO.Actions.Scan
 
 			numOfScannedDevices = GetNumberOfScannedDevices(pathToSystemIni);
 
-			pcicsrOffsetIommu = hif.ReadPciDword(0, 0, 0, 0x60);
-			pcicsrOffsetIommu &= 0xFFFFFFFFFFFFFFF0ul;
-			pcicsrOffsetIommu &= 0xFFFFFFFFu;
+			configBase = hif.ReadPciDword(0, 0, 0, 0x60);
+			configBase &= 0xFFFFFFFFFFFFFFF0ul;
+			configBase &= 0xFFFFFFFFu;
 
 			//searching devices
 			for (uint busCounter = lowBus; busCounter <= highBus; busCounter++)
 			{
-				m.pbupdate(functionsLoopCounter++);
+				m.pbupdate(busesScanned++);
 
 				for (uint deviceCounter = 0; deviceCounter <= maxDevice; deviceCounter++)
 				{
-					byte[] ret = hif.HTreadBuffer(pcicsrOffsetIommu + (busCounter * 0x100000) + (deviceCounter * 0x8000), 44);
-					secondRead = BitConverter.ToUInt32(ret, 0);
+					byte[] configHeader = hif.HTreadBuffer(configBase + (busCounter * 0x100000) + (deviceCounter * 0x8000), 44);
+					idReg = BitConverter.ToUInt32(configHeader, 0);
 
-					vendorId = secondRead & 0xffff;
-					deviceId = (secondRead >> 16) & 0xffff;
+					vendorId = idReg & 0xffff;
+					deviceId = (idReg >> 16) & 0xffff;
 					if (deviceId != 0xffff && vendorId != 0xffff)
 					{
 						if (deviceId != 0 || vendorId != 0)
 						{
-							UInt32 tcptr = BitConverter.ToUInt32(ret, 12);
-							if ((((tcptr & 0x00ff0000) >> 16) & 0x80) != 0)
+							UInt32 headerTypeReg = BitConverter.ToUInt32(configHeader, 12);
+							if ((((headerTypeReg & 0x00ff0000) >> 16) & 0x80) != 0)
 							{
 								maxFunction = 7;
 							}
@@ -555,53 +551,53 @@ namespace Intel.GALDETRO.Actions.Scan
 								maxFunction = 0;
 							}
 
-							headerType = (byte)((((tcptr & 0x00ff0000) >> 16) & 0x7f));
+							headerType = (byte)((((headerTypeReg & 0x00ff0000) >> 16) & 0x7f));
 							for (uint functionCounter = 0; functionCounter <= maxFunction; functionCounter++)
 							{
 								if (functionCounter != 0)
 								{
-									ret = hif.HTreadBuffer(
-										pcicsrOffsetIommu + (busCounter * 0x100000) + (deviceCounter * 0x8000) + (functionCounter * 0x1000),
+									configHeader = hif.HTreadBuffer(
+										configBase + (busCounter * 0x100000) + (deviceCounter * 0x8000) + (functionCounter * 0x1000),
 										44);
 								}
 
-								secondRead = BitConverter.ToUInt32(ret, 0);
+								idReg = BitConverter.ToUInt32(configHeader, 0);
 
-								vendorId = secondRead & 0xffff;
-								deviceId = (secondRead >> 16) & 0xffff;
+								vendorId = idReg & 0xffff;
+								deviceId = (idReg >> 16) & 0xffff;
 								if (deviceId != 0xffff && vendorId != 0xffff)
 								{
-									DevClass headerGALDETRO = ModulesDBMaster.GetDeviceHeader(deviceId.ToString("X"), decstringXml);
-									this.tempSubCards = ModulesDBMaster.GetTemplates1(deviceId.ToString("X"), "subcard", decstringXml);
+									DevClass devHeader = ModulesDBMaster.GetDeviceHeader(deviceId.ToString("X"), modulesDB);
+									this.tempSubCards = ModulesDBMaster.GetTemplates1(deviceId.ToString("X"), "subcard", modulesDB);
 									for (int i = 0; i < this.tempSubCards.Count; i++)
 									{
 										this.allSubCards.Add(this.tempSubCards[i]);
 									}
-									if (headerGALDETRO == null)
+									if (devHeader == null)
 									{
-										classType = BitConverter.ToUInt32(ret, 0xa) & 0xffff;
+										classType = BitConverter.ToUInt32(configHeader, 0xa) & 0xffff;
 										baseClass = (classType >> 8) & 0xff;
-										deviceIDString = this.GetClassName(baseClass, classType);
+										deviceName = this.GetClassName(baseClass, classType);
 									}
 									else
 									{
-										deviceIDString = headerGALDETRO.Dev_name;
+										deviceName = devHeader.Dev_name;
 									}
 
 									numOfScannedDevices++;
-									baseAddress0 = BitConverter.ToUInt32(ret, 0x10);
-									baseAddress1 = BitConverter.ToUInt32(ret, 0x14);
+									baseAddress0 = BitConverter.ToUInt32(configHeader, 0x10);
+									baseAddress1 = BitConverter.ToUInt32(configHeader, 0x14);
 
 									switch (headerType)
 									{
 										case 0:	//header type 0
-											baseAddress2 = BitConverter.ToUInt32(ret, 0x18);
-											baseAddress3 = BitConverter.ToUInt32(ret, 0x1c);
-											baseAddress4 = BitConverter.ToUInt32(ret, 0x20);
-											baseAddress5 = BitConverter.ToUInt32(ret, 0x24);
+											baseAddress2 = BitConverter.ToUInt32(configHeader, 0x18);
+											baseAddress3 = BitConverter.ToUInt32(configHeader, 0x1c);
+											baseAddress4 = BitConverter.ToUInt32(configHeader, 0x20);
+											baseAddress5 = BitConverter.ToUInt32(configHeader, 0x24);
 											this.EditSection("Device" + numOfScannedDevices,
 															 "Name",
-															 deviceIDString,
+															 deviceName,
 															 "Bus",
 															 this.hexaDecimalPrefix + busCounter.ToString("X"),
 															 "Device",
@@ -627,12 +623,12 @@ namespace Intel.GALDETRO.Actions.Scan
 															 "BaseAddress5",
 															 this.hexaDecimalPrefix + baseAddress5.ToString("X"),
 															 "HeaderType",
-															 this.hexaDecimalPrefix + ((tcptr & 0x00ff0000) >> 16).ToString("X"));
+															 this.hexaDecimalPrefix + ((headerTypeReg & 0x00ff0000) >> 16).ToString("X"));
 											break;
 										default://other header types
 											this.EditSection("Device" + numOfScannedDevices,
 															 "Name",
-															 deviceIDString,
+															 deviceName,
 															 "Bus",
 															 this.hexaDecimalPrefix + busCounter.ToString("X"),
 															 "Device",
@@ -650,7 +646,7 @@ namespace Intel.GALDETRO.Actions.Scan
 															 "BaseAddress1",
 															 this.hexaDecimalPrefix + baseAddress1.ToString("X"),
 															 "HeaderType",
-															 this.hexaDecimalPrefix + ((tcptr & 0x00ff0000) >> 16).ToString("X"));
+															 this.hexaDecimalPrefix + ((headerTypeReg & 0x00ff0000) >> 16).ToString("X"));
 											break;
 									}
 								}
@@ -684,21 +680,21 @@ namespace Intel.GALDETRO.Actions.Scan
 			/* holds the higher limit of functions inside a device.*/
 			byte maxFunction = 0;
 			byte maxDevice = 31;
-			int functionsLoopCounter = 0;
+			int busesScanned = 0;
 			
-			UInt32 deviceId = 0, tmpCommReg = 0;
+			UInt32 deviceId = 0, headerTypeReg = 0;
 			UInt32 vendorId = 0;
 			UInt32[] baseAddresses = new UInt32[6];
-			UInt32 classType, headerType, baseClass, dwSSID;
-			string deviceIDString = string.Empty;
-			XmlDocument decstringXml = null;
+			UInt32 classType, headerType, baseClass, busNumbersReg;
+			string deviceName = string.Empty;
+			XmlDocument modulesDB = null;
 			int numOfScannedDevices;
-			uint secondRead = 0;
+			uint idReg = 0;
 
 			m.wtinfo("Scanning {0} devices: [Low bus:0x{1:x2} , High bus:0x{2:x2}]", memSpace, lowBus, highBus);
 
-			decstringXml = new XmlDocument();
-			decstringXml.Load(this.pathToMdbXml);
+			modulesDB = new XmlDocument();
+			modulesDB.Load(this.pathToMdbXml);
 			m.pbenable(highBus - lowBus + 1);
 			m.pbupdate(0);
 			this.m.ActiveInterfaceName(this.hif.GetInterfaceName());
@@ -708,21 +704,21 @@ namespace Intel.GALDETRO.Actions.Scan
 			//searching devices
 			for (uint busCounter = lowBus; busCounter <= highBus; busCounter++)
 			{
-				m.pbupdate(functionsLoopCounter++);
+				m.pbupdate(busesScanned++);
 
 				for (uint deviceCounter = 0; deviceCounter <= maxDevice; deviceCounter++)
 				{
-					secondRead = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, 0x0 /*0x0 function*/, 0x0);
-					vendorId = secondRead & 0xffff;
-					deviceId = (secondRead >> 0x10) & 0xffff;
+					idReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, 0x0 /*0x0 function*/, 0x0);
+					vendorId = idReg & 0xffff;
+					deviceId = (idReg >> 0x10) & 0xffff;
 					if (deviceId != 0xffff && vendorId != 0xffff)
 					{
 						if (deviceId != 0 || vendorId != 0)
 						{
-							tmpCommReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, 0, 0x0C);
+							headerTypeReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, 0, 0x0C);
 
 							//detect the max function
-							if ((((tmpCommReg & 0x00ff0000) >> 16) & 0x80) == 0)
+							if ((((headerTypeReg & 0x00ff0000) >> 16) & 0x80) == 0)
 							{
 								maxFunction = 0;
 							}
@@ -731,37 +727,37 @@ namespace Intel.GALDETRO.Actions.Scan
 								maxFunction = 7;
 							}
 
-							headerType = (byte)(((tmpCommReg & 0x00ff0000) >> 16) & 0x7f);
+							headerType = ((headerTypeReg & 0x00ff0000) >> 16) & 0x7f;
 							for (uint functionCounter = 0; functionCounter <= maxFunction; functionCounter++)
 							{
 								if (functionCounter != 0)
 								{
-									secondRead = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x0);
-									vendorId = secondRead & 0xffff;
-									deviceId = (secondRead >> 0x10) & 0xffff;
+									idReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x0);
+									vendorId = idReg & 0xffff;
+									deviceId = (idReg >> 0x10) & 0xffff;
 								}
 
 								if (deviceId != 0xffff && vendorId != 0xffff)
 								{
-									UInt32 targetPrm = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 4);
-									hif.WritePciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 4, targetPrm | 7);
-									DevClass headerGALDETRO = ModulesDBMaster.GetDeviceHeader(deviceId.ToString("X"), decstringXml);
-									this.tempSubCards = ModulesDBMaster.GetTemplates1(deviceId.ToString("X"), "subcard", decstringXml);
+									UInt32 commandReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 4);
+									hif.WritePciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 4, commandReg | 7);
+									DevClass devHeader = ModulesDBMaster.GetDeviceHeader(deviceId.ToString("X"), modulesDB);
+									this.tempSubCards = ModulesDBMaster.GetTemplates1(deviceId.ToString("X"), "subcard", modulesDB);
 									for (int i = 0; i < this.tempSubCards.Count; i++)
 									{
 										this.allSubCards.Add(this.tempSubCards[i]);
 									}
 
-									if (headerGALDETRO == null)
+									if (devHeader == null)
 									{
 										classType = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 8);
 										classType = (classType >> 0x10) & 0xffff;
 										baseClass = (classType >> 8) & 0xff;
-										deviceIDString = this.GetClassName(baseClass, classType);
+										deviceName = this.GetClassName(baseClass, classType);
 									}
 									else
 									{
-										deviceIDString = headerGALDETRO.Dev_name;
+										deviceName = devHeader.Dev_name;
 									}
 
 									numOfScannedDevices++;
@@ -778,7 +774,7 @@ namespace Intel.GALDETRO.Actions.Scan
 											baseAddresses[5] = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x24);
 											this.EditSection("Device" + numOfScannedDevices,
 															 "Name",
-															 deviceIDString,
+															 deviceName,
 															 "Bus",
 															 this.hexaDecimalPrefix + busCounter.ToString("X"),
 															 "Device",
@@ -792,26 +788,26 @@ namespace Intel.GALDETRO.Actions.Scan
 															 "MemSpace",
 															 memSpace,
 															 "HeaderType",
-															 this.hexaDecimalPrefix + ((tmpCommReg & 0x00ff0000) >> 16).ToString("X"),
+															 this.hexaDecimalPrefix + ((headerTypeReg & 0x00ff0000) >> 16).ToString("X"),
 															 "SubbusRange",
 															 "0000");
-											for (int tempInt = 0; tempInt < baseAddresses.Length; tempInt++)
+											for (int barIndex = 0; barIndex < baseAddresses.Length; barIndex++)
 											{
-												if (((baseAddresses[tempInt] & 0x1) == 0) && ((baseAddresses[tempInt] & 0x00000006) == 0x00000004))
+												if (((baseAddresses[barIndex] & 0x1) == 0) && ((baseAddresses[barIndex] & 0x00000006) == 0x00000004))
 												{
 													//the current bar is 64bit where the lower half of it is saved in the current bar, and the higher half in the next one.
 													this.EditSection(
 																	 "Device" + numOfScannedDevices,
-																	 "BaseAddress" + tempInt,
-																	 this.hexaDecimalPrefix + string.Format("{0:x8}{1:x8}", baseAddresses[tempInt + 1], baseAddresses[tempInt]));
-													tempInt++;
+																	 "BaseAddress" + barIndex,
+																	 this.hexaDecimalPrefix + string.Format("{0:x8}{1:x8}", baseAddresses[barIndex + 1], baseAddresses[barIndex]));
+													barIndex++;
 												}
 												else
 												{
 													this.EditSection(
 																	 "Device" + numOfScannedDevices,
-																	 "BaseAddress" + tempInt,
-																	 this.hexaDecimalPrefix + string.Format("{0:x8}", baseAddresses[tempInt]));
+																	 "BaseAddress" + barIndex,
+																	 this.hexaDecimalPrefix + string.Format("{0:x8}", baseAddresses[barIndex]));
 												}
 											}
 
@@ -821,7 +817,7 @@ namespace Intel.GALDETRO.Actions.Scan
 											{
 												this.EditSection("Device" + numOfScannedDevices,
 																 "Name",
-																 deviceIDString,
+																 deviceName,
 																 "Bus",
 																 this.hexaDecimalPrefix + busCounter.ToString("X"),
 																 "Device",
@@ -837,15 +833,15 @@ namespace Intel.GALDETRO.Actions.Scan
 																 "BaseAddress0",
 																 this.hexaDecimalPrefix + string.Format("{0:x8}{1:x8}", baseAddresses[1], baseAddresses[0]),
 																 "HeaderType",
-																 this.hexaDecimalPrefix + ((tmpCommReg & 0x00ff0000) >> 16).ToString("X"));
-												dwSSID = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x18);
-												this.EditSection("Device" + numOfScannedDevices, "SubbusRange", string.Format("{0:x4}", (dwSSID >> 0x8) & 0xffff));
+																 this.hexaDecimalPrefix + ((headerTypeReg & 0x00ff0000) >> 16).ToString("X"));
+												busNumbersReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x18);
+												this.EditSection("Device" + numOfScannedDevices, "SubbusRange", string.Format("{0:x4}", (busNumbersReg >> 0x8) & 0xffff));
 											}
 											else
 											{
 												this.EditSection("Device" + numOfScannedDevices,
 																 "Name",
-																 deviceIDString,
+																 deviceName,
 																 "Bus",
 																 this.hexaDecimalPrefix + busCounter.ToString("X"),
 																 "Device",
@@ -863,9 +859,9 @@ namespace Intel.GALDETRO.Actions.Scan
 																 "BaseAddress1",
 																 this.hexaDecimalPrefix + baseAddresses[1].ToString("X"),
 																 "HeaderType",
-																 this.hexaDecimalPrefix + ((tmpCommReg & 0x00ff0000) >> 16).ToString("X"));
-												dwSSID = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x18);
-												this.EditSection("Device" + numOfScannedDevices, "SubbusRange", string.Format("{0:x4}", (dwSSID >> 0x8) & 0xffff));
+																 this.hexaDecimalPrefix + ((headerTypeReg & 0x00ff0000) >> 16).ToString("X"));
+												busNumbersReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x18);
+												this.EditSection("Device" + numOfScannedDevices, "SubbusRange", string.Format("{0:x4}", (busNumbersReg >> 0x8) & 0xffff));
 											}
 
 											break;
@@ -931,8 +927,8 @@ namespace Intel.GALDETRO.Actions.Scan
 			int numOfScannedDevices;
 			MDBReaderWriter myReader;
 
-			string BarRegister;
-			BarRegister = "0";
+			string barRegister;
+			barRegister = "0";
 
 			if (this.allSubCards.Count == 0)
 			{
@@ -954,7 +950,7 @@ namespace Intel.GALDETRO.Actions.Scan
 					if (result.Remove0x() == this.allSubCards[i].spare5.Remove0x())
 					{
 						numOfScannedDevices++;
-						BarRegister = "0";
+						barRegister = "0";
 						if (!string.IsNullOrEmpty(this.allSubCards[i].sub_access_device_id) &&
 						    !string.IsNullOrEmpty(this.allSubCards[i].sub_access_vendor_id) &&
 						    !string.IsNullOrEmpty(this.allSubCards[i].sub_bar) &&
@@ -966,15 +962,15 @@ namespace Intel.GALDETRO.Actions.Scan
 								ulong deviceAddress = SytemINIoperations.GetBarAsUlong(this.allSubCards[i].sub_access_device_id.Remove0x(),
 							                                                   this.allSubCards[i].sub_bar);
 								deviceAddress += ulong.Parse(this.allSubCards[i].sub_offset.Remove0x(), NumberStyles.HexNumber);
-								BarRegister = string.Format("{0:x8}", deviceAddress);
+								barRegister = string.Format("{0:x8}", deviceAddress);
 							}
 							catch (Exception)
 							{
-								BarRegister = "0";
+								barRegister = "0";
 							}
 						}
 
-						if (BarRegister == "0")
+						if (barRegister == "0")
 						{
 							this.EditSection("Device" + numOfScannedDevices,
 							                 "Name",
@@ -998,7 +994,7 @@ namespace Intel.GALDETRO.Actions.Scan
 							                 "MemSpace",
 							                 memSpace,
 							                 "BaseAddress2",
-							                 this.hexaDecimalPrefix + BarRegister);
+							                 this.hexaDecimalPrefix + barRegister);
 						}
 					}
 				}
