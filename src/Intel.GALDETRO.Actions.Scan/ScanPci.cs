@@ -290,10 +290,10 @@ namespace Intel.GALDETRO.Actions.Scan
         /// <returns></returns>
         public List<DeviceSectionTemplate> GetDeviceListByClassID(uint classID, int shift, uint mask)
         {
-            string MemSpace;
-            if (HostInterfaceType.HOST_IF_DIRECT == this.hif.GetInterfaceType()) MemSpace = "host";
+            string memSpace;
+            if (HostInterfaceType.HOST_IF_DIRECT == this.hif.GetInterfaceType()) memSpace = "host";
             else
-                MemSpace = "target";
+                memSpace = "target";
 
             List<DeviceSectionTemplate> resultSensorList = new List<DeviceSectionTemplate>();
             byte[] bdfBuffer = { 0x00, 0x00, 0x00 };
@@ -305,7 +305,7 @@ namespace Intel.GALDETRO.Actions.Scan
           
             for (int i = 0; i < systemIniDevicesList.Count; i++)
             {
-                if (systemIniDevicesList[i].MemSpace == MemSpace && systemIniDevicesList[i].DeviceID.Length <= 4)
+                if (systemIniDevicesList[i].MemSpace == memSpace && systemIniDevicesList[i].DeviceID.Length <= 4)
                 {
                     bdfBuffer[0] = byte.Parse(systemIniDevicesList[i].Bus, System.Globalization.NumberStyles.HexNumber);
                     bdfBuffer[1] = byte.Parse(systemIniDevicesList[i].Device, System.Globalization.NumberStyles.HexNumber);
@@ -343,7 +343,7 @@ namespace Intel.GALDETRO.Actions.Scan
             uint headerTypeReg;
             uint deviceClassReg;
             uint classID;
-            uint interface_reg;
+            uint commandReg;
 
             string devName, devMemSpace;
             XmlDocument xmlFile = null;
@@ -358,7 +358,7 @@ namespace Intel.GALDETRO.Actions.Scan
                 xmlFile = new XmlDocument();
 
                 xmlFile.Load(PathNames.ModulsDB);
-                m.pbenable((int)(highBus - lowBus + 1));
+                m.pbenable(highBus - lowBus + 1);
                 m.pbupdate(0);
                 OpenHostInterface();
                 m.ActiveInterfaceName(hif.GetInterfaceName());
@@ -373,14 +373,14 @@ namespace Intel.GALDETRO.Actions.Scan
                     for (uint dev = 0; dev <= maximumDevice; dev++)
                     {
                         //Here we read the vandor id
-                        bdf_config = hif.ReadPciDword((byte)bus, (byte)dev, (byte)0, 0x00);
+                        bdf_config = hif.ReadPciDword((byte)bus, (byte)dev, 0, 0x00);
                         vendv = bdf_config & 0xFFFF;
                         devdv = (bdf_config >> 16) & 0xFFFF;
 
                         if (vendv == 0xFFFF || devdv == 0xFFFF) continue;//there is not device
                         if (vendv == 0 && devdv == 0) continue;//there is not device
                         
-                       headerTypeReg = hif.ReadPciDword((byte)bus, (byte)dev, (byte)0, 0x0C);
+                       headerTypeReg = hif.ReadPciDword((byte)bus, (byte)dev, 0, 0x0C);
 
                         //Here we check the header type to determine if there is a multi function.
                         //bit 7 inidcate multiFunciton            
@@ -404,8 +404,8 @@ namespace Intel.GALDETRO.Actions.Scan
                             if (vendv == 0xFFFF || devdv == 0xFFFF) continue;//there is not device
                             
                             //enable bus master read/write to the device we read from bdf space
-                            interface_reg = hif.ReadPciDword((byte)bus, (byte)dev, (byte)func, 0x04);
-                            hif.WritePciDword((byte)bus, (byte)dev, (byte)func, 0x04, interface_reg | 7);
+                            commandReg = hif.ReadPciDword((byte)bus, (byte)dev, (byte)func, 0x04);
+                            hif.WritePciDword((byte)bus, (byte)dev, (byte)func, 0x04, commandReg | 7);
 
                             DevClass devHeader = ModulesDBMaster.GetDeviceHeader(devdv.ToString("X"), xmlFile);
                             //getting the templates inside the object
@@ -463,19 +463,19 @@ namespace Intel.GALDETRO.Actions.Scan
                                     }
                                     break;
                                 default://Bridge section
-                                    uint tempValue = hif.ReadPciDword((byte)bus, (byte)dev, (byte)func, 0x18);
+                                    uint busNumbersReg = hif.ReadPciDword((byte)bus, (byte)dev, (byte)func, 0x18);
                                    if ((base_address_reg[0] & 0x1) == 0 && (base_address_reg[0] & 0x6) == 4) //64bit
                                     {
                                         EditSection(("Device" + num_of_dev), "Name", devName, "Bus", hexaDecimalPrefix + bus.ToString("X"), "Device", hexaDecimalPrefix + dev.ToString("X"),
                                        "Function", hexaDecimalPrefix + func.ToString("X"), "DeviceID", hexaDecimalPrefix + devdv.ToString("X"), "VendorID", hexaDecimalPrefix + vendv.ToString("X"),
-                                       "MemSpace", devMemSpace, "BaseAddress0", hexaDecimalPrefix + string.Format("{0:x8}{1:x8}", base_address_reg[1], base_address_reg[0]), "HeaderType", hexaDecimalPrefix + ((headerTypeReg & 0xFF0000) >> 16).ToString("X"), "SubbusRange", string.Format("{0:x4}", (tempValue >> 8) & 0xFFFF));
+                                       "MemSpace", devMemSpace, "BaseAddress0", hexaDecimalPrefix + string.Format("{0:x8}{1:x8}", base_address_reg[1], base_address_reg[0]), "HeaderType", hexaDecimalPrefix + ((headerTypeReg & 0xFF0000) >> 16).ToString("X"), "SubbusRange", string.Format("{0:x4}", (busNumbersReg >> 8) & 0xFFFF));
                                     }
                                     else
                                     {
                                         EditSection(("Device" + num_of_dev), "Name", devName, "Bus", hexaDecimalPrefix + bus.ToString("X"), "Device", hexaDecimalPrefix + dev.ToString("X"),
                                             "Function", hexaDecimalPrefix + func.ToString("X"), "DeviceID", hexaDecimalPrefix + devdv.ToString("X"), "VendorID", hexaDecimalPrefix + vendv.ToString("X"),
                                             "MemSpace", devMemSpace, "BaseAddress0", hexaDecimalPrefix + base_address_reg[0].ToString("X"), "BaseAddress1", hexaDecimalPrefix + base_address_reg[1].ToString("X"),
-                                            "HeaderType", hexaDecimalPrefix + ((headerTypeReg & 0xFF0000) >> 16).ToString("X"), "SubbusRange", string.Format("{0:x4}", (tempValue >> 8) & 0xFFFF));
+                                            "HeaderType", hexaDecimalPrefix + ((headerTypeReg & 0xFF0000) >> 16).ToString("X"), "SubbusRange", string.Format("{0:x4}", (busNumbersReg >> 8) & 0xFFFF));
                                     }
                                     break;
                             }
@@ -537,7 +537,7 @@ namespace Intel.GALDETRO.Actions.Scan
                 xmlFile = new XmlDocument();
 
                 xmlFile.Load(PathNames.ModulsDB);
-                m.pbenable((int)(highBus - lowBus + 1));
+                m.pbenable(highBus - lowBus + 1);
                 m.pbupdate(0);
                 OpenHostInterface();
 
@@ -547,7 +547,7 @@ namespace Intel.GALDETRO.Actions.Scan
 
                 int num_of_dev = GetNumberOfScannedDevices();
                
-                base_addr = (ulong)(hif.ReadPciDword((byte)0, 0, 0, 0x60) & 0xfffffffffffffff0);
+                base_addr = hif.ReadPciDword(0, 0, 0, 0x60) & 0xfffffffffffffff0;
                 base_addr = base_addr & 0xFFFFFFFF;
 
 
@@ -675,31 +675,31 @@ namespace Intel.GALDETRO.Actions.Scan
             {
                 if (AllowScanHostDevices == false) return;
                 m.wtinfo("Scanning host devices...");
-                if (CheckedForDependeces() == false) return;
+                if (CheckForDependences() == false) return;
 
                 xmlFile = new XmlDocument();
 
                 xmlFile.Load(PathNames.ModulsDB);
                 numOfDevices = GetNumberOfScannedDevices();
                 PLXWrapper plx = new PLXWrapper(m);
-                PLXWrapper.PLX_DEVICE_KEY paramK = new PLXWrapper.PLX_DEVICE_KEY();
+                PLXWrapper.PLX_DEVICE_KEY deviceKey = new PLXWrapper.PLX_DEVICE_KEY();
                 bool status = true;
-                ushort slotiD = 0x0;
+                ushort deviceNumber = 0x0;
                 int tempcounter = 0;
                 while (status)
                 {
-                    status = plx.PlxPciDeviceFind(ref paramK, slotiD++);
+                    status = plx.PlxPciDeviceFind(ref deviceKey, deviceNumber++);
                     if (status == false) break;
-                    if (IsDeviceExist(paramK.bus, paramK.slot, paramK.function) == false)
+                    if (IsDeviceExist(deviceKey.bus, deviceKey.slot, deviceKey.function) == false)
                     {
                         tempcounter++;
                         //send the call to the Module db that contains the name fo the device and number of subcards
-                        devHeader = ModulesDBMaster.GetDeviceHeader(paramK.DeviceId.ToString("X"), xmlFile);
+                        devHeader = ModulesDBMaster.GetDeviceHeader(deviceKey.DeviceId.ToString("X"), xmlFile);
                         if (devHeader != null)
                         {
                             devName = devHeader.Dev_name;
                             //getting the templates inside the object
-                            tempSubCards = ModulesDBMaster.GetTemplates1(paramK.DeviceId.ToString("X"), "subcard", xmlFile);
+                            tempSubCards = ModulesDBMaster.GetTemplates1(deviceKey.DeviceId.ToString("X"), "subcard", xmlFile);
                             for (subcardcounter = 0; subcardcounter < tempSubCards.Count; subcardcounter++)
                             {
                                 allSubCards.Add(tempSubCards[subcardcounter]);
@@ -710,11 +710,11 @@ namespace Intel.GALDETRO.Actions.Scan
                         //Save Info to system.ini
                         EditSection("Device" + (numOfDevices + tempcounter),
                               "Name", devName,
-                            "Bus", hexaDecimalPrefix + paramK.bus.ToString("X"),
-                            "Device", hexaDecimalPrefix + paramK.slot.ToString("X"),
-                            "Function", hexaDecimalPrefix + paramK.function.ToString("X"),
-                            "DeviceID", hexaDecimalPrefix + paramK.DeviceId.ToString("X"),
-                            "VendorID", hexaDecimalPrefix + paramK.VendorId.ToString("X"),
+                            "Bus", hexaDecimalPrefix + deviceKey.bus.ToString("X"),
+                            "Device", hexaDecimalPrefix + deviceKey.slot.ToString("X"),
+                            "Function", hexaDecimalPrefix + deviceKey.function.ToString("X"),
+                            "DeviceID", hexaDecimalPrefix + deviceKey.DeviceId.ToString("X"),
+                            "VendorID", hexaDecimalPrefix + deviceKey.VendorId.ToString("X"),
                             "MemSpace", devLocation);
                     }
                 }
@@ -942,7 +942,7 @@ namespace Intel.GALDETRO.Actions.Scan
                                             "VendorID", hexaDecimalPrefix + devVid,
                                             "MemSpace", devMemSpace,
                                               "BaseAddress0", hexaDecimalPrefix + string.Format("{0:x8}{1:x8}", devBase[1], devBase[0]),
-                                            "HeaderType", hexaDecimalPrefix + 1.ToString("X"),
+                                            "HeaderType", hexaDecimalPrefix + "1",
                                         "SubbusRange", string.Format("{0}{1}", subordBusHex, sBusHex));
                                         }
                                         else
@@ -957,7 +957,7 @@ namespace Intel.GALDETRO.Actions.Scan
                                                 "MemSpace", devMemSpace,
                                                   "BaseAddress0", hexaDecimalPrefix + string.Format("{0:x8}", devBase[0]),
                                                   "BaseAddress1", hexaDecimalPrefix + string.Format("{0:x8}", devBase[1]),
-                                                "HeaderType", hexaDecimalPrefix + 1.ToString("X"),
+                                                "HeaderType", hexaDecimalPrefix + "1",
                                     "SubbusRange", string.Format("{0}{1}", subordBusHex, sBusHex));
                                         }
                                     }
@@ -991,7 +991,7 @@ namespace Intel.GALDETRO.Actions.Scan
                                         "DeviceID", hexaDecimalPrefix + devDid,
                                         "VendorID", hexaDecimalPrefix + devVid,
                                         "MemSpace", devMemSpace,
-                                        "HeaderType", hexaDecimalPrefix + 0.ToString("X"),
+                                        "HeaderType", hexaDecimalPrefix + "0",
                                         "SubbusRange", "0000");
 
                                         for (int baseAddr = 0; baseAddr < devBase.Length; baseAddr++)
@@ -1199,15 +1199,15 @@ namespace Intel.GALDETRO.Actions.Scan
         }
 
         /// <summary>
-        /// CheckedForDependeces for all the installation that should be exist before running this scan.
+        /// CheckForDependences for all the installation that should be exist before running this scan.
         /// </summary>
         /// <returns></returns>
-        private bool CheckedForDependeces()
+        private bool CheckForDependences()
         {
             Intel.GALDETRO.Formats.Ini.ini ini = null;
             string total = string.Empty;
             string path;
-            string Lpath = string.Empty;
+            string missingPaths = string.Empty;
             List<string> notExistDependences = new List<string>();
 
             try
@@ -1243,9 +1243,9 @@ namespace Intel.GALDETRO.Actions.Scan
                 {
                     for (int loop = 0; loop < notExistDependences.Count; loop++)
                     {
-                        Lpath = Lpath + notExistDependences[loop] + "\n";
+                        missingPaths = missingPaths + notExistDependences[loop] + "\n";
                     }
-                    DialogResult res = MessageBox.Show("The system can not detect one or more required installations \n\n" + Lpath + "\n\nDo you want to continue anyway ??", "Question", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                    DialogResult res = MessageBox.Show("The system can not detect one or more required installations \n\n" + missingPaths + "\n\nDo you want to continue anyway ??", "Question", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     if (res == DialogResult.Yes) return true;
                     else
                         return false;
