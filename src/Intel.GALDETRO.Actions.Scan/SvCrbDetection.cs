@@ -195,7 +195,7 @@ namespace Intel.GALDETRO.Actions.Scan
             List<Template1>  tmpl_l1 = null;
             bool[] condition = null;
 
-            IDictionary<string, string> fruValuesIDash = new Dictionary<string, string>();
+            IDictionary<string, string> boardIdHash = new Dictionary<string, string>();
        
      
             try
@@ -208,13 +208,13 @@ namespace Intel.GALDETRO.Actions.Scan
                         string[] platform = Array.ConvertAll(args, Convert.ToString);
                         for (index = 0; index < platform.Length; index++)
                         {
-                            tmpl_l1 = ModulesDBMaster.GetTemplates1(platform[index], "boardid", "ModulsDB.xml");
+                            tmpl_l1 = ModulesDBMaster.GetTemplates1(platform[index], "boardid", PathNames.ModulsDB);
                             lisOfBoard.Add (tmpl_l1 );
                         }
               
                  }
                 else
-                    lisOfBoard = ModulesDBMaster .GetAllModulesTemplates1("boardid", "ModulsDB.xml");
+                    lisOfBoard = ModulesDBMaster .GetAllModulesTemplates1("boardid", PathNames.ModulsDB);
 
 
                 boardDesignator = ReadfromDiskOnKey();
@@ -236,11 +236,11 @@ namespace Intel.GALDETRO.Actions.Scan
                                             comment = tmpl_l1[index].comments ;
                                             if (string.IsNullOrEmpty(boardDesignator) || boardDesignator == "NR" || boardDesignator == "NA")
                                             {
-                                                boardDesignator = GetBoardDesignatorFromHash(fruValuesIDash, tmpl_l1[index]);
+                                                boardDesignator = GetBoardDesignatorFromHash(boardIdHash, tmpl_l1[index]);
                                                 if (boardDesignator == string.Empty)
                                                 {
                                                     boardDesignator = mdbrw.ReadTemplate1(tmpl_l1[index], m, null);
-                                                    PushBoardDesignator(fruValuesIDash, tmpl_l1[index], boardDesignator);
+                                                    PushBoardDesignator(boardIdHash, tmpl_l1[index], boardDesignator);
                                                 }
                                             }
                                             else
@@ -248,11 +248,11 @@ namespace Intel.GALDETRO.Actions.Scan
                                               if(!IsExistInActualPatternList(boardDesignator, lisOfBoard))
                                                 {
 
-                                                        boardDesignator = GetBoardDesignatorFromHash(fruValuesIDash, tmpl_l1[index]);
+                                                        boardDesignator = GetBoardDesignatorFromHash(boardIdHash, tmpl_l1[index]);
                                                         if (boardDesignator == string.Empty)
                                                         {
                                                             boardDesignator = mdbrw.ReadTemplate1(tmpl_l1[index], m, null);
-                                                            PushBoardDesignator(fruValuesIDash, tmpl_l1[index], boardDesignator);
+                                                            PushBoardDesignator(boardIdHash, tmpl_l1[index], boardDesignator);
 
                                                         }
 
@@ -304,7 +304,7 @@ namespace Intel.GALDETRO.Actions.Scan
                                         {
                                             List<Template1> lst = new List<Template1>();
                                             sc = ScanPciInterfaceControl.GetScanPciInterface(PathNames.SystemINI, PathNames.ModulsDB, hif, m, false);
-                                            lst = ModulesDBMaster.GetTemplates1(tmpl_l1[0].devid, "subcard", "ModulsDB.xml");
+                                            lst = ModulesDBMaster.GetTemplates1(tmpl_l1[0].devid, "subcard", PathNames.ModulsDB);
                                             for (int a = 0; a<lst.Count ;a++)
                                             {
                                                 if (lst[a].spare6=="918100")
@@ -318,7 +318,7 @@ namespace Intel.GALDETRO.Actions.Scan
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        m.wtwarning(ex.Message); ;
+                                                        m.wtwarning(ex.Message);
                                                         
                                                     }
                                                 }
@@ -382,7 +382,7 @@ namespace Intel.GALDETRO.Actions.Scan
 
                 }
 
-                List <string > lstIDs = ModulesDBMaster .GetDevicesIDofBoards("ModulsDB.xml");
+                List <string > lstIDs = ModulesDBMaster .GetDevicesIDofBoards(PathNames.ModulsDB);
                 for (int i = 0; i < lstIDs.Count; i++)
                 {
                     if (SytemINIoperations.IsDeviceExist(lstIDs[i]))
