@@ -11,14 +11,14 @@ using Xunit;
 namespace Intel.GALDETRO.Actions.Scan.Tests
 {
     /// <summary>
-    /// One test for each job of JOBS.md, on the sample platform
+    /// One test for each job the scan actions offer their callers, on the sample platform
     /// </summary>
     public class JobTests : ScanTestBase
     {
         private static readonly string[] TargetIds = { "2F00", "2F02", "953", "1521", "1521" };
 
         [Fact]
-        public void J1_FullScanFlushesThenWritesTargetHostAndSubCardsAndClosesTheInterface()
+        public void FullScanFlushesThenWritesTargetHostAndSubCardsAndClosesTheInterface()
         {
             File.WriteAllText("system.ini", "[General]\nDevices=1\n[Device1]\nName=old\n");
             IHostInterface hif = Target();
@@ -32,7 +32,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J2_IoScanWritesOneSectionForEachFunction()
+        public void IoScanWritesOneSectionForEachFunction()
         {
             ScanPciMain.ScanTargetDevicesIO(m, Target(), true);
 
@@ -52,7 +52,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J3_MemoryScanFindsTheFunctionsOfTheIoScan()
+        public void MemoryScanFindsTheFunctionsOfTheIoScan()
         {
             ScanPciMain.ScanTargetDevicesIO(m, Target(), true);
             List<string> io = Column("Bus").Zip(Column("Device"), (b, d) => b + ":" + d).Zip(Column("Function"), (bd, f) => bd + "." + f).ToList();
@@ -70,7 +70,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J4_HostScanAppendsTheHostDevicesWhenTheDependencesExist()
+        public void HostScanAppendsTheHostDevicesWhenTheDependencesExist()
         {
             File.WriteAllText("scan.ini", "[DEPENDENCE]\ntotal=1\npath0=ModulsDB.xml\n");
             ScanPciMain.ScanTargetDevicesIO(m, Target(), true);
@@ -88,7 +88,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J5_TargetIniIsAppendedWithNamesFromTheModulesDatabase()
+        public void TargetIniIsAppendedWithNamesFromTheModulesDatabase()
         {
             File.WriteAllText("target.ini", "[General]\nDevices=3\n[Device00]\nName=Eth\nDeviceID=0x1521\nVendorID=0x8086\nBus=0x1\nDevice=0x0\nFunction=0x1\nBaseAddress0=0xFB100000\n" +
                                             "[Device01]\nName=Unlisted\n[Device02]\nName=Own name\nDeviceID=0xABCD\nVendorID=0x8086\n");
@@ -103,7 +103,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J6_PlatformConfigXmlIsAppended()
+        public void PlatformConfigXmlIsAppended()
         {
             XmlDocument config = new XmlDocument();
             config.LoadXml("<config><pci-devices><Bus ID='0x0'><Device ID='0x1'><Bridge-Function ID='0x0'><name>Root port</name><deviceID>0x2F02</deviceID><vendorID>0x8086</vendorID>" +
@@ -128,7 +128,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J7_CountAndFlush()
+        public void CountAndFlush()
         {
             ScanPciMain.ScanTargetDevicesIO(m, Target(), true);
             Assert.Equal(6, ScanPciMain.GetNumberScannedDevices(m));
@@ -149,7 +149,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J8_DevicesByClassOfTheInterfaceSide()
+        public void DevicesByClassOfTheInterfaceSide()
         {
             IHostInterface target = Target();
             ScanPciMain.ScanTargetDevicesIO(m, target, true);
@@ -168,7 +168,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J9_ScannerByInterfaceType()
+        public void ScannerByInterfaceType()
         {
             IScanPci host = ScanPciInterfaceControl.GetScanPciInterface(PathNames.SystemINI, PathNames.ModulsDB, Host(), m, true);
             IScanPci target = ScanPciInterfaceControl.GetScanPciInterface(PathNames.SystemINI, PathNames.ModulsDB, Target(), m, true);
@@ -187,7 +187,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J10_SubCardsWhoseValueMatchesAreAppendedWithTheirOwnBar()
+        public void SubCardsWhoseValueMatchesAreAppendedWithTheirOwnBar()
         {
             ScanPciMain.ScanTargetDevicesIO(m, Target(), true);
             List<Template1> cards = Intel.GALDETRO.DataBase.Mdb.ModulesDBMaster.GetTemplates1("2F02", "subcard", PathNames.ModulsDB);
@@ -206,7 +206,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J11_BoardIsRecognisedByTheFruProductNameAndItsSubCardsAndVrmFixRun()
+        public void BoardIsRecognisedByTheFruProductNameAndItsSubCardsAndVrmFixRun()
         {
             IHostInterface target = Target();
             ScanPciMain.ScanTargetDevicesIO(m, target, true);
@@ -219,7 +219,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J12_VrmFruFixProgramsTheFileWithTheCardsSerialNumber()
+        public void VrmFruFixProgramsTheFileWithTheCardsSerialNumber()
         {
             IHostInterface target = Target();
 
@@ -230,7 +230,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J13_FruEEpromIsMadeVisible()
+        public void FruEEpromIsMadeVisible()
         {
             IHostInterface target = Target();
             VrmFix vrmFix = new VrmFix(target);
@@ -244,7 +244,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
         }
 
         [Fact]
-        public void J14_FruEEpromIsReadProgrammedAndSaved()
+        public void FruEEpromIsReadProgrammedAndSaved()
         {
             IHostInterface target = Target();
             VrmFix vrmFix = new VrmFix(target);

@@ -17,8 +17,8 @@ namespace Intel.GALDETRO.Actions.Scan
 {
     /// <summary>
     /// Main Class to scan devices
-    /// main function : for scani on target run scanTargetDeviecs(lowBus,highBus) (and the files are saves by defualt in Paths.SystemIni)
-    /// main function : for scani on host run scanHostDeviecs() (and the files are saves by defualt in Paths.SystemIni)
+    /// main function : for scani on target run scanTargetDeviecs(lowBus,highBus) (and the files are saves by defualt in PathNames.SystemINI)
+    /// main function : for scani on host run scanHostDeviecs() (and the files are saves by defualt in PathNames.SystemINI)
     /// </summary>
     public class ScanPci
     {

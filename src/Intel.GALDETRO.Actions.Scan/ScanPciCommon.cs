@@ -46,7 +46,7 @@ namespace Intel.GALDETRO.Actions.Scan
 		/// Initializes a new instance of the Scan class.
 		/// </summary>
 		/// <param name="pathToSystemIni">path to system.ini</param>
-		/// <param name="pathToMdbXml">path to Module.db</param>
+		/// <param name="pathToMdbXml">path to ModulsDB.xml</param>
 		/// <param name="hif">host interface</param>
 		/// <param name="m">stlib</param>
 		/// <param name="hexPrefix">whether hex values are written with a 0x prefix</param>
