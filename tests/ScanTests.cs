@@ -22,7 +22,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
                           Pci(0, 2, 0, 0x22228086, 0, 0x03000000, 0, 0xF0000000, 0x0000E001, 0xF8000004, 0x00000001, 0, 0) +
                           Pci(0, 4, 0, 0x44448086, 0, 0x06040000, 0x00010000, 0, 0, 0x00050300) +
                           Pci(3, 0, 0, 0x30008086, 0, 0x02000000, 0x00800000, 0xF1000000) +
-                          Pci(3, 0, 2, 0x30028086, 0, 0x02000000, 0x00800000) +
+                          Pci(3, 0, 2, 0x30028086, 0, 0x06040000, 0x00810000, 0, 0, 0x00070600) +
                           Pci(3, 1, 0, 0x31008086, 0, 0x0C050000, 0) +
                           Pci(3, 1, 1, 0x31018086, 0, 0x0C050000, 0));
         }
@@ -46,6 +46,7 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
                 Assert.Equal("f0000000,0000e001,00000001f8000004,,00000000,00000000",
                              string.Join(",", Enumerable.Range(0, 6).Select(b => devices[i].TryGetValue("BaseAddress" + b, out value) ? value : string.Empty)));
                 Assert.Equal("1,0503", devices[i + 1]["HeaderType"] + "," + devices[i + 1]["SubbusRange"]);
+                Assert.Equal("81,0706", devices[i + 3]["HeaderType"] + "," + devices[i + 3]["SubbusRange"]);
             }
         }
 
@@ -56,7 +57,10 @@ namespace Intel.GALDETRO.Actions.Scan.Tests
             ScanPciInterfaceControl.GetScanPciTarget(PathNames.SystemINI, PathNames.ModulsDB, Target(), m, false).ScanPciMemory(0, 3);
 
             Assert.Equal(Functions.Concat(Functions), Locations());
-            Assert.Equal("F1000000", Devices()[3]["BaseAddress0"]);
+            List<Dictionary<string, string>> devices = Devices();
+            Assert.Equal("F1000000", devices[3]["BaseAddress0"]);
+            Assert.Equal(new[] { "81", "81" }, new[] { 4, 10 }.Select(i => devices[i]["HeaderType"]));
+            Assert.False(devices[4].ContainsKey("BaseAddress2"));
         }
 
         [Fact]

@@ -394,12 +394,14 @@ namespace Intel.GALDETRO.Actions.Scan
 
                         for (uint func = 0; func <= multiFunction; func++)
                         {
-                            //If this is multifunction device,we need to read the cardID again for the new function 
+                            //If this is multifunction device,we need to read the cardID and the header type again for the new function 
                             if (func != 0)
                             {
                                 bdf_config = hif.ReadPciDword((byte)bus, (byte)dev, (byte)func, 0x00);
                                 vendv = bdf_config & 0xFFFF;
                                 devdv = (bdf_config >> 16) & 0xFFFF;
+                                headerTypeReg = hif.ReadPciDword((byte)bus, (byte)dev, (byte)func, 0x0C);
+                                headerType = (byte)(((headerTypeReg & 0xFF0000) >> 16) & (0x7F));
                             }
                             if (vendv == 0xFFFF || devdv == 0xFFFF) continue;//there is not device
                             
@@ -579,6 +581,8 @@ namespace Intel.GALDETRO.Actions.Scan
                                     if (func != 0)
                                     {
                                         LocalReadedBuffer = hif.HTreadBuffer(base_addr + tbus * 0x100000 + dev * 0x8000 + func * 0x1000, 0x2c);
+                                        headerTypeReg = BitConverter.ToUInt32(LocalReadedBuffer, 0x0C);
+                                        headerType = (byte)(((headerTypeReg & 0xFF0000) >> 16) & (0x7F));
                                     }
                                     tempBDF = BitConverter.ToUInt32(LocalReadedBuffer, 0);
                                     vendv = tempBDF & 0xFFFF;

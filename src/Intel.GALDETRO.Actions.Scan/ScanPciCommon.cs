@@ -559,6 +559,8 @@ namespace Intel.GALDETRO.Actions.Scan
 									configHeader = hif.HTreadBuffer(
 										configBase + (busCounter * 0x100000) + (deviceCounter * 0x8000) + (functionCounter * 0x1000),
 										44);
+									headerTypeReg = BitConverter.ToUInt32(configHeader, 12);
+									headerType = (byte)((((headerTypeReg & 0x00ff0000) >> 16) & 0x7f));
 								}
 
 								idReg = BitConverter.ToUInt32(configHeader, 0);
@@ -735,6 +737,8 @@ namespace Intel.GALDETRO.Actions.Scan
 									idReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x0);
 									vendorId = idReg & 0xffff;
 									deviceId = (idReg >> 0x10) & 0xffff;
+									headerTypeReg = hif.ReadPciDword((byte)busCounter, (byte)deviceCounter, (byte)functionCounter, 0x0C);
+									headerType = ((headerTypeReg & 0x00ff0000) >> 16) & 0x7f;
 								}
 
 								if (deviceId != 0xffff && vendorId != 0xffff)
